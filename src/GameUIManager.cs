@@ -527,6 +527,8 @@ public class GameUIManager : MonoBehaviour
         if (MenuCloseButton != null) MenuCloseButton.onClick.AddListener(() => { CloseMenuPanel(); });
 
         if (moveAction != null) moveAction.action.Enable();
+        if (rotateLeftAction != null) rotateLeftAction.action.Enable();
+        if (rotateRightAction != null) rotateRightAction.action.Enable();
         if (volumeToggleAction != null) volumeToggleAction.action.Enable();
         if (volumeControlAction != null) volumeControlAction.action.Enable();
         if (confirmAction != null) confirmAction.action.Enable();
@@ -640,6 +642,9 @@ public class GameUIManager : MonoBehaviour
                 NextEndOKButton.onClick.Invoke();
             return;
         }
+
+        // Only an open menu takes the rest, so another panel's confirm never runs a menu entry.
+        if (MenuPanel == null || !MenuPanel.activeSelf) return;
 
         // 3. メインメニュー内容の操作
         if (Mathf.Abs(nav.y) > settingsInputThreshold) {
