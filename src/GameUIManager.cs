@@ -68,6 +68,8 @@ public class GameUIManager : MonoBehaviour
     private bool isUndoOkSelected = false;
     private bool isFGZOkSelected = false;
     private bool isVictoryRematchSelected = false;
+    // The confirm that opens the volume panel from the menu must not also close it in the same frame.
+    private bool volumeOpenedByMenuThisFrame = false;
 
     // v11.8.0 微増量設定
     [Range(0.1f, 10f)] public float weightSensitivity = 1.0f;
@@ -666,6 +668,7 @@ public class GameUIManager : MonoBehaviour
             menuButtons[currentMenuIndex].onClick.Invoke();
             // Entry 3 keeps the menu open after it runs. Every other entry closes it.
             if (currentMenuIndex != 3) CloseMenuPanel();
+            else volumeOpenedByMenuThisFrame = true;
         }
     }
 
@@ -726,6 +729,7 @@ public class GameUIManager : MonoBehaviour
     /// </summary>
     private void Update()
     {
+        volumeOpenedByMenuThisFrame = false;
         // --- 【v12.0.1 操作封殺】エボリューション演出中はすべての操作を拒否する ---
         if (stoneManager != null && stoneManager.evolutionManager != null && stoneManager.evolutionManager.isEvolutionActive)
         {
@@ -955,7 +959,7 @@ public class GameUIManager : MonoBehaviour
         if (VolumeSettingsPanel == null || !VolumeSettingsPanel.activeSelf) return;
 
         // On this panel, confirm closes it instead of pressing anything.
-        if (confirmAction != null && confirmAction.action.WasPressedThisFrame())
+        if (confirmAction != null && confirmAction.action.WasPressedThisFrame() && !volumeOpenedByMenuThisFrame)
         {
             VolumeSettingsPanel.SetActive(false);
             RefreshUI(stoneManager.CurrentGameState, MessageText.text);
