@@ -45,7 +45,6 @@ namespace UnityEngine
         public bool loop;
         public bool isPlaying { get; private set; }
         public void Play() => isPlaying = clip != null;
-        public void Stop() => isPlaying = false;
     }
 
     /// <summary>Keeps the points of the line; there is no renderer behind it.</summary>

@@ -69,7 +69,6 @@ namespace UnityEngine
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
         public override string name { get => gameObject.name; set => gameObject.name = value; }
-        public T GetComponent<T>() where T : Component => gameObject.GetComponent<T>();
         internal virtual void OnAdded() { }
     }
 
@@ -125,7 +124,6 @@ namespace UnityEngine
     public static class Time
     {
         public static float deltaTime { get; internal set; }
-        public static float time => (float)EngineLoop.time;
         public static int frameCount { get; internal set; }
     }
 
