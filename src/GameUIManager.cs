@@ -320,12 +320,12 @@ public class GameUIManager : MonoBehaviour
             }
             if (AILevelSlider != null) {
                 AILevelSlider.minValue = 0; AILevelSlider.maxValue = 1; AILevelSlider.wholeNumbers = true;
-                var aiParams = FindFirstObjectByType<AIManager>();
-                if (aiParams != null) {
+                var aiManager = FindFirstObjectByType<AIManager>();
+                if (aiManager != null) {
                     // The value is assigned before AddListener, so loading AILevel does not write
                     // it back. Without an AIManager the slider is left unwired.
-                    AILevelSlider.value = aiParams.AILevel;
-                    AILevelSlider.onValueChanged.AddListener(v => aiParams.AILevel = (int)v);
+                    AILevelSlider.value = aiManager.AILevel;
+                    AILevelSlider.onValueChanged.AddListener(v => aiManager.AILevel = (int)v);
                 }
             }
             if (SettingsOKButton != null)
@@ -1002,9 +1002,9 @@ public class GameUIManager : MonoBehaviour
         if (victoryParticle != null) victoryParticle.Stop(true, ParticleSystemStopBehavior.StopEmittingAndClear);
     }
 
-    private void UpdateRotationButtonVisuals(bool c) {
-        if (LeftRotationButton) LeftRotationButton.image.color = !c ? SelectedColor : UnselectedColor;
-        if (RightRotationButton) RightRotationButton.image.color = c ? SelectedColor : UnselectedColor;
+    private void UpdateRotationButtonVisuals(bool isRightRotation) {
+        if (LeftRotationButton) LeftRotationButton.image.color = !isRightRotation ? SelectedColor : UnselectedColor;
+        if (RightRotationButton) RightRotationButton.image.color = isRightRotation ? SelectedColor : UnselectedColor;
     }
 
     /// <summary>
