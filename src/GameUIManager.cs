@@ -839,19 +839,16 @@ public class GameUIManager : MonoBehaviour
             if (Touchscreen.current.touches.Count > 0) {
                 // Only the first touch is used, so extra fingers are ignored.
                 var touch = Touchscreen.current.touches[0];
-                bool isPressed = touch.press.isPressed;
-                bool wasPressedThisFrame = touch.press.wasPressedThisFrame;
-                bool wasReleasedThisFrame = touch.press.wasReleasedThisFrame;
 
-                if (wasPressedThisFrame) {
+                if (touch.press.wasPressedThisFrame) {
                     // v13.13.22 確実なタッチUI判定
                     if (!EventSystem.current.IsPointerOverGameObject()) {
                         isDragging = true;
                         lastPointerPosition = touch.position.ReadValue();
                     }
-                } else if (wasReleasedThisFrame) {
+                } else if (touch.press.wasReleasedThisFrame) {
                     isDragging = false;
-                } else if (isPressed && isDragging) {
+                } else if (touch.press.isPressed && isDragging) {
                     Vector2 currentPos = touch.position.ReadValue();
                     Vector2 delta = currentPos - lastPointerPosition;
 
