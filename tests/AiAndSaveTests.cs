@@ -6,7 +6,7 @@ using Team = StoneController.Team;
 public class AiAndSaveTests
 {
     [Fact]
-    public void J15_AiPlaysItsTurnWhileTheControlsStayLocked()
+    public void AiPlaysItsTurnWhileTheControlsStayLocked()
     {
         var s = Play.Match("set OpponentTypeSlider 0", "set AITeamSlider 0");
         Assert.Equal(State.ReadyToLaunch, s.Stones.CurrentGameState);
@@ -33,7 +33,7 @@ public class AiAndSaveTests
     }
 
     [Fact]
-    public void J21_SaveThenLoadRestoresTheMatch()
+    public void SaveThenLoadRestoresTheMatch()
     {
         var s = Play.Match("set StoneCountSlider 1", "set EndCountSlider 3");
         s.Throw(3f);

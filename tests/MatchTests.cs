@@ -6,7 +6,7 @@ using Team = StoneController.Team;
 public class MatchTests
 {
     [Fact]
-    public void J2_SettingsThenOkStartsTheMatch()
+    public void SettingsThenOkStartsTheMatch()
     {
         var s = Play.Match("set StoneCountSlider 3", "set EndCountSlider 2", "set DifficultySlider 1", "set AITeamSlider 1", "set AILevelSlider 0");
         var sm = s.Stones;
@@ -23,7 +23,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J3_SettingsByPad()
+    public void SettingsByPad()
     {
         var s = new CurlingScene();
         s.Wait(5);
@@ -36,7 +36,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J4_PrepareSetsTheStoneAndUnlocksTheThrow()
+    public void PrepareSetsTheStoneAndUnlocksTheThrow()
     {
         var s = Play.Match();
         Assert.False(s.Usable("ShotButton"));
@@ -47,7 +47,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J5_AimBySliderStickDragAndRotation()
+    public void AimBySliderStickDragAndRotation()
     {
         var s = Play.Match();
         var sm = s.Stones;
@@ -66,7 +66,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J6_ThrowsRestKnockAndLeavePlay()
+    public void ThrowsRestKnockAndLeavePlay()
     {
         var s = Play.Match();
         s.Throw(3f);
@@ -83,7 +83,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J7_GuideEndsWhereTheStoneStops()
+    public void GuideEndsWhereTheStoneStops()
     {
         var s = Play.Match();
         var line = s.Get<LineRenderer>("lineRenderer");
@@ -98,7 +98,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J8_EndIsScoredThenTheNextEndStarts()
+    public void EndIsScoredThenTheNextEndStarts()
     {
         var s = Play.Match("set StoneCountSlider 1", "set EndCountSlider 2");
         s.Throw(3f);
@@ -114,7 +114,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J9_MatchEndVictoryRematchAndExit()
+    public void MatchEndVictoryRematchAndExit()
     {
         var s = Play.Match("set StoneCountSlider 1", "set EndCountSlider 1");
         s.Throw(2f);
@@ -135,7 +135,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J10_ConcedeEndsTheMatch()
+    public void ConcedeEndsTheMatch()
     {
         var s = Play.Match("set StoneCountSlider 1", "set EndCountSlider 2");
         s.Throw(3f);
@@ -149,7 +149,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J11_UndoPutsTheStonesBack()
+    public void UndoPutsTheStonesBack()
     {
         var s = Play.Match("set StoneCountSlider 1");
         s.Throw(3f);
@@ -166,7 +166,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J14_FgzIndicatorForTheFirstFiveStonesWithNoPanelOpen()
+    public void FgzIndicatorForTheFirstFiveStonesWithNoPanelOpen()
     {
         var s = Play.Match();
         Assert.True(s.Shown("FGZIndicatorPanel"));
@@ -180,7 +180,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J19_CentreCheckTogglesTheHouseView()
+    public void CentreCheckTogglesTheHouseView()
     {
         var s = Play.Match();
         var cam = Object.FindFirstObjectByType<CameraController>();
@@ -193,7 +193,7 @@ public class MatchTests
     }
 
     [Fact]
-    public void J20_RankListsTheHouseNearestFirst()
+    public void RankListsTheHouseNearestFirst()
     {
         var s = Play.Match();
         s.Throw(2.97f);

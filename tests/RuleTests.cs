@@ -38,7 +38,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J12_GuardKnockedOutOfTheFreeGuardZone()
+    public void GuardKnockedOutOfTheFreeGuardZone()
     {
         var s = Play.Match();
         s.Throw(2.8f, -0.3f);
@@ -57,7 +57,7 @@ public class RuleTests
     }
 
     [Fact]
-    public void J13_CentreGuardTickedOffTheCentreLine()
+    public void CentreGuardTickedOffTheCentreLine()
     {
         var s = Play.Match();
         s.Throw(2.8f, -0.3f);

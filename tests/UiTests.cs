@@ -5,7 +5,7 @@ using Xunit;
 public class UiTests
 {
     [Fact]
-    public void J1_TitleFadesInThenSettingsShowWhileInputIsLocked()
+    public void TitleFadesInThenSettingsShowWhileInputIsLocked()
     {
         var s = new CurlingScene();
         s.Wait(0.75f);
@@ -22,7 +22,7 @@ public class UiTests
     }
 
     [Fact]
-    public void J16_VolumeBySlidersAndByPad()
+    public void VolumeBySlidersAndByPad()
     {
         var s = Play.Match();
         s.Do("click VolumeOpenButton", "set BGMVolumeSlider 0.3", "set SEVolumeSlider 0.2");
@@ -44,7 +44,7 @@ public class UiTests
     }
 
     [Fact]
-    public void J17_MenuByButtonsAndByPad()
+    public void MenuByButtonsAndByPad()
     {
         var s = Play.Match();
         s.Do("click MenuOpenButton");
@@ -71,7 +71,7 @@ public class UiTests
     }
 
     [Fact]
-    public void J18_QuitAsksFirst()
+    public void QuitAsksFirst()
     {
         var s = Play.Match();
         bool quit = false;
@@ -86,7 +86,7 @@ public class UiTests
     }
 
     [Fact]
-    public void J22_EvolutionLocksInputAndHidesTheFgzIndicator()
+    public void EvolutionLocksInputAndHidesTheFgzIndicator()
     {
         var s = Play.Match();
         Assert.True(s.Shown("FGZIndicatorPanel"));
