@@ -1060,7 +1060,7 @@ public class GameUIManager : MonoBehaviour
 
         if (FGZIndicatorPanel) {
             // Shown only for the first five stones thrown and when no panel is open.
-            bool showIndicator = !IsAnyPanelActive() && stoneManager != null && stoneManager.TotalStonesThrown < 5;
+            bool showIndicator = !IsAnyPanelActive() && stoneManager != null && stoneManager.TotalStonesThrown < stoneManager.freeGuardZoneStones;
             // v12.0.1 修復: 演出中は1手目の黄石プレビュー表示を強制的に排除
             if (stoneManager != null && stoneManager.evolutionManager != null && stoneManager.evolutionManager.isEvolutionActive)
             {
